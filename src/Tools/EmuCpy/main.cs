@@ -197,7 +197,7 @@ namespace OpenNetCF.Utils
 						Console.Write("Copied 00%");
 						bFirst = false;
 					}
-					Console.Write("\b\b\b{0:00}%", (long)((ulong)100 * dwSize) / fi.Length);
+					Console.Write("\b\b\b{0:00}%", (long)(100 * dwSize) / fi.Length);
 					break;
 				case DOWNLOAD_ACTION.DOWNLOAD_ACTION_COMPLETE:
 					Console.WriteLine("\r\nFile copy completed\r\n");
